@@ -11,7 +11,7 @@ namespace ValheimFox
     internal sealed class FoxArmor : IDisposable
     {
         internal enum Slot { Chest, Legs, Head, Cape, Utility, Trinket }
-        internal enum Shape { Cloth, Hide, Fur, Plate, Scale, Root, Circlet }
+        internal enum Shape { Cloth, Hide, Fur, Plate, Scale, Root, Circlet, Weave }
         internal enum Detail
         {
             Plain, Ragged, Stitched, Laced, Quilted, Ribbed, FurRuff, Fenris, Lox, Bear, Bone, Carapace, Flame,

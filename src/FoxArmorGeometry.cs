@@ -384,7 +384,7 @@ internal static class FoxArmorGeometry
 
     private static void Accessory(MeshBuilder builder, FoxRig rig, FoxArmor.Finish finish, bool trinket)
     {
-        if (finish.Detail is FoxArmor.Detail.Skate or FoxArmor.Detail.Sandal)
+        if (finish.Detail is FoxArmor.Detail.Skate or FoxArmor.Detail.Snowshoe)
         {
             Footgear(builder, rig, finish.Detail == FoxArmor.Detail.Skate);
             return;

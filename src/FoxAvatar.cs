@@ -143,7 +143,7 @@ namespace ValheimFox
             UpdateFacing();
             if (!rig.SampleReplica(clipId, phase, delta, restart))
                 rig.Play(player.IsDead() ? "death" : "idle", 1f, delta, false);
-            UpdateEquipment(rig.Animation, rig.Playback.Phase, delta);
+            UpdateEquipment(rig.Animation, rig.Playback.phase, delta);
         }
 
         private void UpdateFacing() => rig.Root.transform.rotation = Quaternion.Euler(0f, nativeVisual.transform.eulerAngles.y, 0f);
@@ -211,7 +211,7 @@ namespace ValheimFox
                 if (sittingEmote) return (rig.Animation == "sit_idle" || (rig.Animation == "sit_down" && rig.ClipFinished) ? "sit_idle" : "sit_down", 1f);
                 // Leaving a sit plays sit_up, at 4.5 times speed when the player is already moving
                 // so it does not delay walking.
-                if (rig.Animation == "sit_idle" || (rig.Animation == "sit_down" && rig.Playback.Phase >= 0.75f) || (rig.Animation == "sit_up" && !rig.ClipFinished)) return ("sit_up", player.GetMoveDir().sqrMagnitude > 0.01f || speed > 0.35f ? 4.5f : 1f);
+                if (rig.Animation == "sit_idle" || (rig.Animation == "sit_down" && rig.Playback.phase >= 0.75f) || (rig.Animation == "sit_up" && !rig.ClipFinished)) return ("sit_up", player.GetMoveDir().sqrMagnitude > 0.01f || speed > 0.35f ? 4.5f : 1f);
             }
             return (null, 0f);
         }

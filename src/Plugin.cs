@@ -195,7 +195,7 @@ namespace ValheimFox
             scent?.Dispose();
             network?.Dispose();
             BiteProgression.Unsubscribe();
-            patches?.UnpatchSelf();
+            patches?.UnpatchAll(Id);
             if (instance == this) instance = null;
         }
 
