@@ -75,7 +75,8 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public ItemDrop m_unarmedWeapon;
-    public float m_attackChainTime = 1f;
+    /// <summary>From an attack's start, longer than its swing, so the next attack can follow it.</summary>
+    public float m_attackChainTime = 1.5f;
     public bool drawingBow;
     public float drawPercentage;
     protected Inventory m_inventory = new();

@@ -10,7 +10,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Shoulder, Utility, Trinket, TwoHandedWeapon, TwoHandedWeaponLeft, Torch, Tool }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Helmet, Chest, Legs, Shoulder, Utility, Trinket, TwoHandedWeapon, TwoHandedWeaponLeft, Torch, Tool }
 
         public int m_stack = 1;
         public int m_variant;
@@ -61,7 +61,6 @@ public class Inventory
     }
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 }
 
 public class ObjectDB : MonoBehaviour

@@ -20,7 +20,6 @@ public class PlayerProfile
     private Dictionary<string, string> m_customData = new();
 
     public PlayerProfile(string name) => m_playerName = name;
-    public string GetName() => m_playerName;
     public void SavePlayerData(Player player) => m_customData = new Dictionary<string, string>(player.m_customData);
 
     public void LoadPlayerData(Player player)

@@ -60,16 +60,10 @@ namespace Jotunn.Utils
     public enum VersionStrictness { None, Major, Minor, Patch }
 
     [AttributeUsage(AttributeTargets.Class)]
+    /// <summary>Marks what a plugin asks of the other peers; no peer is checked here.</summary>
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 

@@ -17,10 +17,8 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float value) => MathF.Sqrt(value);
         public static float Pow(float value, float power) => MathF.Pow(value, power);
-        public static float Exp(float power) => MathF.Exp(power);
         public static float Abs(float value) => MathF.Abs(value);
         public static int Abs(int value) => Math.Abs(value);
-        public static float Sign(float value) => value >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
@@ -38,8 +36,6 @@ namespace UnityEngine
             return to * t + from * (1f - t);
         }
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float DeltaAngle(float current, float target)
         {
             float delta = Repeat(target - current, 360f);
@@ -48,7 +44,6 @@ namespace UnityEngine
         public static int FloorToInt(float value) => (int)MathF.Floor(value);
         public static int CeilToInt(float value) => (int)MathF.Ceiling(value);
         public static int RoundToInt(float value) => (int)MathF.Round(value);
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1e-30f);
     }
 
     public struct Vector2
@@ -62,11 +57,9 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
         public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => $"({x:F2}, {y:F2})";
@@ -82,7 +75,6 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
         public static Vector3 back => new(0f, 0f, -1f);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -102,12 +94,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistance)
-        {
-            var step = target - current;
-            float distance = step.magnitude;
-            return distance <= maxDistance || distance == 0f ? target : current + step / distance * maxDistance;
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -116,7 +102,6 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
@@ -270,8 +255,6 @@ namespace UnityEngine
             set { cells ??= new float[16]; cells[row * 4 + column] = value; }
         }
 
-        private static float[] Identity() => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-        public static Matrix4x4 identity => new() { cells = Identity() };
 
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
         {
@@ -307,8 +290,6 @@ namespace UnityEngine
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
             this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
             this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
 
         public Vector3 MultiplyVector(Vector3 v) => new(
             this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
@@ -363,7 +344,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -385,9 +365,6 @@ namespace UnityEngine
     {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Rect
@@ -395,7 +372,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 size => new(width, height);
-        public Vector2 position => new(x, y);
     }
 
     public struct BoneWeight

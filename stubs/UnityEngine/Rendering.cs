@@ -59,7 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
         public void SetTriangles(List<int> triangles, int submesh) => submeshes[submesh] = triangles.ToArray();
         public void SetVertices(List<Vector3> inVertices) => positions = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices, int start, int length, MeshUpdateFlags flags) => positions = inVertices.Skip(start).Take(length).ToArray();
@@ -104,13 +103,6 @@ namespace UnityEngine
             shapes.Add((shapeName, frameWeight, (Vector3[])deltaVertices.Clone(), (Vector3[])deltaNormals?.Clone()));
         }
 
-        public string GetBlendShapeName(int shapeIndex) => shapes[shapeIndex].name;
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            shapes[shapeIndex].vertices.CopyTo(deltaVertices, 0);
-            shapes[shapeIndex].normals?.CopyTo(deltaNormals, 0);
-        }
     }
 
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
@@ -120,7 +112,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
-        public Material sharedMaterial => sharedMaterials.FirstOrDefault();
     }
 
     public class MeshRenderer : Renderer { }
@@ -178,8 +169,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out var value) ? value as Texture : null;
         public Color GetColor(string name) => values.TryGetValue(name, out var value) && value is Color color ? color : default;
-        public float GetFloat(string name) => values.TryGetValue(name, out var value) && value is float number ? number : 0f;
-        public int GetInt(string name) => values.TryGetValue(name, out var value) && value is int number ? number : 0;
     }
 
     public enum TextureFormat { RGBA32 }
@@ -243,11 +232,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object { }
 
-    public class Light : Behaviour
-    {
-        public Color color { get; set; } = Color.white;
-        public float range { get; set; } = 10f;
-    }
+    public class Light : Behaviour { }
 
     public class Collider : Component
     {

@@ -49,7 +49,6 @@ namespace UnityEngine.UI
         /// <summary>The control that holds the selection, as the event system keeps it.</summary>
         public static Selectable selected { get; private set; }
         public Navigation navigation { get; set; }
-        public bool interactable { get; set; } = true;
         public virtual void Select() => selected = this;
     }
 
