@@ -9,13 +9,10 @@ namespace ValheimFox.Tests;
 /// <summary>The bite upgrades' rules, the bite's damage, where attacks strike from and the fox strike poses.</summary>
 public class BiteAndAttackTests
 {
-    private static ItemDrop.ItemData Give(Player player, string name) =>
-        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 1);
-
     /// <summary>Uses an upgrade that must be accepted, and returns the last message.</summary>
     private static string Use(Player player, string tier)
     {
-        var item = Give(player, "ValheimFoxBite" + tier);
+        var item = Host.Give(player, "ValheimFoxBite" + tier);
         player.UseItem(player.GetInventory(), item, false);
         Assert.False(player.GetInventory().ContainsItem(item));
         return MessageHud.instance.messages.Last();
@@ -25,7 +22,7 @@ public class BiteAndAttackTests
     private static (Player, Character) Armed(Host host, bool fox, string weapon)
     {
         var player = host.Enter(fox);
-        if (weapon != null) player.UseItem(player.GetInventory(), Give(player, weapon), false);
+        if (weapon != null) player.UseItem(player.GetInventory(), Host.Give(player, weapon), false);
         Host.Run(1);
         return (player, World.Spawn<Character>("Deer", new Vector3(0f, 0f, 1.2f)));
     }

@@ -170,21 +170,11 @@ public class FormTests
     [InlineData("CusomizationPanel/SexPanel", "selection controls")]
     public void CreatorWithoutItsPanelOnlyWarns(string missing, string warning)
     {
-        var log = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(log);
-        try
-        {
-            using var host = new Host();
-            UnityEngine.Object.Destroy(host.Menu.m_newCharacterPanel.transform.Find(missing).gameObject);
-            host.Menu.NewCharacter();
-            Assert.Contains("Warning: Valheim Fox could not find the character creator's " + warning + ".", log.ToString());
-            Assert.Empty(host.Menu.m_newCharacterPanel.GetComponentsInChildren<FoxCreator>(true));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        using var host = new Host();
+        UnityEngine.Object.Destroy(host.Menu.m_newCharacterPanel.transform.Find(missing).gameObject);
+        host.Menu.NewCharacter();
+        Assert.Contains("Warning: Valheim Fox could not find the character creator's " + warning + ".", host.Log.ToString());
+        Assert.Empty(host.Menu.m_newCharacterPanel.GetComponentsInChildren<FoxCreator>(true));
     }
 
     [Fact]

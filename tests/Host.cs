@@ -23,9 +23,13 @@ internal sealed class Host : IDisposable
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
     internal readonly string Folder = Directory.CreateTempSubdirectory("fox-test").FullName;
     internal readonly FejdStartup Menu;
+    /// <summary>All the console says while the host runs.</summary>
+    internal readonly StringWriter Log = new();
+    private readonly TextWriter console = Console.Out;
 
     internal Host(GraphicsDeviceType device = GraphicsDeviceType.Vulkan, Action beforeLoad = null)
     {
+        Console.SetOut(Log);
         SystemInfo.graphicsDeviceType = device;
         Paths.ConfigPath = Folder;
         Menu = World.Boot(Folder);
@@ -52,6 +56,8 @@ internal sealed class Host : IDisposable
         return player;
     }
 
+    internal static ItemDrop.ItemData Give(Player player, string item) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1);
+
     internal static BaseUnityPlugin Plugin => PluginLoader.Plugins["examplemodder.valheim.fox"];
     internal static FoxAvatar Avatar => (FoxAvatar)Plugin.GetType().GetField("avatar", Private).GetValue(Plugin);
     internal static FoxRig Rig => Avatar is { } avatar ? (FoxRig)typeof(FoxAvatar).GetField("rig", Private).GetValue(avatar) : null;
@@ -64,5 +70,6 @@ internal sealed class Host : IDisposable
         Input.heldKeys.Clear();
         SystemInfo.graphicsDeviceType = GraphicsDeviceType.Vulkan;
         Directory.Delete(Folder, true);
+        Console.SetOut(console);
     }
 }

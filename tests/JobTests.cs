@@ -17,21 +17,11 @@ public class JobTests
     [Fact]
     public void StartPatchesTheGameAndLogsReady()
     {
-        var log = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(log);
-        try
-        {
-            using var host = new Host();
-            Assert.Contains("Valheim Fox ready. Fox is available during character creation.", log.ToString());
-            Assert.NotNull(Host.Field<FoxNetwork>(Host.Plugin, "network"));
-            Assert.NotNull(Host.Field<FoxScent>(Host.Plugin, "scent"));
-            Assert.True(HarmonyLib.Harmony.HasAnyPatches("examplemodder.valheim.fox"));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        using var host = new Host();
+        Assert.Contains("Valheim Fox ready. Fox is available during character creation.", host.Log.ToString());
+        Assert.NotNull(Host.Field<FoxNetwork>(Host.Plugin, "network"));
+        Assert.NotNull(Host.Field<FoxScent>(Host.Plugin, "scent"));
+        Assert.True(HarmonyLib.Harmony.HasAnyPatches("examplemodder.valheim.fox"));
     }
 
     [Fact]
@@ -150,7 +140,7 @@ public class JobTests
         using var host = new Host();
         var player = host.Enter();
         var deer = World.Spawn<Character>("Deer", new Vector3(0f, 0f, 1.2f));
-        var sword = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+        var sword = Host.Give(player, "SwordIron");
         player.UseItem(player.GetInventory(), sword, false);
         Host.Run(1);
         var visual = Host.Field<VisEquipment>(player, "m_visEquipment").m_rightHand.GetChild(0);
@@ -202,7 +192,7 @@ public class JobTests
         using var host = new Host();
         var player = host.Enter();
         foreach (var name in new[] { "ArmorLeatherChest", "ArmorBronzeLegs", "HelmetDverger", "CapeLinen", "BeltStrength", "TrinketBronzeHealth" })
-            player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 1));
+            player.EquipItem(Host.Give(player, name));
         Host.Run(1);
         var rig = player.transform.Find("ValheimFoxVisual");
         var pieces = rig.GetComponentsInChildren<SkinnedMeshRenderer>().Where(renderer => renderer.name.StartsWith("Fox ")).ToArray();

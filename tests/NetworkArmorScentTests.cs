@@ -44,7 +44,7 @@ public class NetworkArmorScentTests
         return (remote, zdo);
     }
 
-    private static void Equip(Player player, string item) => player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1));
+    private static void Equip(Player player, string item) => player.EquipItem(Host.Give(player, item));
 
     private static SkinnedMeshRenderer Piece(Player player, string slot) =>
         player.transform.Find("ValheimFoxVisual").GetComponentsInChildren<SkinnedMeshRenderer>().Single(piece => piece.name.StartsWith("Fox " + slot + " "));
