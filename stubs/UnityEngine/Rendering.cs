@@ -38,7 +38,8 @@ namespace UnityEngine
         private Vector3[] positions = Array.Empty<Vector3>();
         private Vector3[] directions = Array.Empty<Vector3>();
         private readonly List<int[]> submeshes = new() { Array.Empty<int>() };
-        private readonly List<(string name, float weight, Vector3[] vertices, Vector3[] normals)> shapes = new();
+        /// <summary>Nothing is drawn, so of each blend shape only its name is kept.</summary>
+        private readonly List<string> shapes = new();
 
         public Vector3[] vertices { get => (Vector3[])positions.Clone(); set => positions = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])directions.Clone(); set => directions = (Vector3[])value.Clone(); }
@@ -100,7 +101,7 @@ namespace UnityEngine
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             if (deltaVertices.Length != positions.Length) throw new ArgumentException("A blend shape needs one offset for each vertex.");
-            shapes.Add((shapeName, frameWeight, (Vector3[])deltaVertices.Clone(), (Vector3[])deltaNormals?.Clone()));
+            shapes.Add(shapeName);
         }
 
     }
