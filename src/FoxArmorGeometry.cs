@@ -293,9 +293,9 @@ internal static class FoxArmorGeometry
             {
                 float flap = hood ? 42f : detail is FoxArmor.Detail.Flame or FoxArmor.Detail.Protector ? 55f : 30f;
                 // Flaps start just inside the cap edge (arc - 8°). sin(t·π) gives them zero width
-                // at both ends. The right flap is wound in reverse to match the mirrored left one.
+                // at both ends. The left flap is wound in reverse to match the mirrored right one.
                 builder.Surface(7, 5, (t, u) => At(0.11f + 0.7f * t, side * (arc - 8f + flap * u * Mathf.Sin(t * Mathf.PI)), 0.012f),
-                                _ => Rigid(head), hood ? Trim : Body, side > 0f);
+                                _ => Rigid(head), hood ? Trim : Body, side < 0f);
             }
         }
 

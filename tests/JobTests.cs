@@ -201,6 +201,12 @@ public class JobTests
         var cape = pieces.Single(piece => piece.name.StartsWith("Fox Cape"));
         Assert.Equal(0xB2 / 255f * 0.52f, cape.sharedMaterials[0].color.r, 4);
 
+        // A hood's two side flaps, built last, both face away from the head.
+        var hood = FoxArmorGeometry.Create(Host.Rig, FoxArmor.Slot.Head, new FoxArmor.Finish(FoxArmor.Shape.Fur, 0, 0), "Hood", false);
+        var (points, normals) = (hood.vertices, hood.normals);
+        foreach (var flap in new[] { points.Length - 96, points.Length - 48 })
+            Assert.True(Enumerable.Range(flap, 48).Sum(i => Vector3.Dot(normals[i], new Vector3(points[i].x, points[i].y - 0.493f, 0f))) > 0f);
+
         player.velocity = new Vector3(0f, 0f, 6.5f);
         Host.Run(20);
         Assert.True(cape.GetBlendShapeWeight(1) > 10f);
