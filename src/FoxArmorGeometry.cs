@@ -33,12 +33,12 @@ internal static class FoxArmorGeometry
         }
         // Every Cape-slot mesh is marked flowing. A chest is marked only when it has ShortCape
         // detail and no separate cape is worn.
-        var shortCape = slot == FoxArmor.Slot.Cape
+        var flowing = slot == FoxArmor.Slot.Cape
                         || (slot == FoxArmor.Slot.Chest && !separateCape && finish.Detail == FoxArmor.Detail.ShortCape);
         // Only chests get the extra tunic cape here, because the Cape slot already built its cape
         // in the switch.
-        if (shortCape && slot == FoxArmor.Slot.Chest) FoxCape.Build(builder, rig, FoxCape.Profile.Tunic, "Tunic");
-        return builder.Build($"Fox {style} {slot}", shortCape);
+        if (flowing && slot == FoxArmor.Slot.Chest) FoxCape.Build(builder, rig, FoxCape.Profile.Tunic, "Tunic");
+        return builder.Build($"Fox {style} {slot}", flowing);
     }
 
     private static void Chest(MeshBuilder builder, FoxRig rig, FoxArmor.Finish finish)
@@ -149,11 +149,11 @@ internal static class FoxArmorGeometry
             {
                 for (int i = 0; i < 8; i++)
                 {
-                    float curr = 0.16f + i * 0.092f;
+                    float start = 0.16f + i * 0.092f;
                     // The direction alternates, so neighbouring laces slant opposite ways and read
                     // as crossed lacing.
                     float direction = i % 2 == 0 ? 1f : -1f;
-                    builder.Surface(3, 2, (t, u) => Drape(curr + t * 0.1f, direction * Mathf.Lerp(-25f, 25f, t) + Mathf.Lerp(-2f, 2f, u), 0.012f), torso.Weight, Trim);
+                    builder.Surface(3, 2, (t, u) => Drape(start + t * 0.1f, direction * Mathf.Lerp(-25f, 25f, t) + Mathf.Lerp(-2f, 2f, u), 0.012f), torso.Weight, Trim);
                 }
             }
             if (detail == FoxArmor.Detail.Beaded)
@@ -248,7 +248,7 @@ internal static class FoxArmorGeometry
                         float start = 0.16f + 0.19f * i;
                         builder.Surface(2, 3, (t, u) => At(start + 0.05f * t, Mathf.Lerp(139f, 220f, u), 0.004f + 0.002f * Mathf.Sin(u * Mathf.PI)), _ => Rigid(bone), Trim);
                     }
-                TailoredCuff(builder, (t, u, lift) => At(t, u, lift), bone, finish, front, side);
+                TailoredCuff(builder, At, bone, finish, front, side);
             }
     }
 
@@ -259,9 +259,8 @@ internal static class FoxArmorGeometry
         int head = rig.FindBone("Head");
         bool circlet = style == FoxArmor.Shape.Circlet || detail is FoxArmor.Detail.Roots or FoxArmor.Detail.Headband;
         bool acorn = style is FoxArmor.Shape.Cloth or FoxArmor.Shape.Weave;
-        bool broad = style == FoxArmor.Shape.Fur && detail != FoxArmor.Detail.Cap
-                     || detail is FoxArmor.Detail.Fenris or FoxArmor.Detail.Hunter or FoxArmor.Detail.Woven or FoxArmor.Detail.Embla;
-        bool hood = broad;
+        bool hood = style == FoxArmor.Shape.Fur && detail != FoxArmor.Detail.Cap
+                    || detail is FoxArmor.Detail.Fenris or FoxArmor.Detail.Hunter or FoxArmor.Detail.Woven or FoxArmor.Detail.Embla;
         // back and front are z limits. The circlet is a narrow band (0.501..0.55), and the hood
         // starts further back than the cap.
         float back = circlet ? 0.501f : hood ? 0.402f : 0.443f;
@@ -317,7 +316,7 @@ internal static class FoxArmorGeometry
                 return new Vector3(rx * Mathf.Sin(angle) + (detail == FoxArmor.Detail.Pom ? t * t * 0.038f : 0f), 0.563f + height * t,
                                    0.509f + rz * Mathf.Cos(angle) - (pointed ? 0.035f * t * t : 0f));
             }
-            builder.Surface(8, 16, (t, u) => Crest(t, u), _ => Rigid(head), Body, true);
+            builder.Surface(8, 16, Crest, _ => Rigid(head), Body, true);
             builder.Surface(3, 16, (t, u) => Crest(0.12f + 0.08f * t, u) + new Vector3(0.003f * Mathf.Sin(u * 2f * Mathf.PI), 0f, 0.003f * Mathf.Cos(u * 2f * Mathf.PI)),
                             _ => Rigid(head), Trim, true);
             if (broadCrown)
@@ -330,7 +329,7 @@ internal static class FoxArmorGeometry
                     float rx = Mathf.Lerp(radius, radius + (Mathf.Cos(angle) > 0f ? 0.029f : 0.011f), t);
                     return new Vector3(rx * Mathf.Sin(angle), 0.566f - 0.014f * t, 0.513f + rx * 0.83f * Mathf.Cos(angle));
                 }
-                builder.Surface(4, 20, (t, u) => Brim(t, u), _ => Rigid(head), Trim);
+                builder.Surface(4, 20, Brim, _ => Rigid(head), Trim);
                 // A copy 0.002 lower with opposite winding gives the brim an underside.
                 builder.Surface(4, 20, (t, u) => Brim(t, u) - Vector3.up * 0.002f, _ => Rigid(head), Body, true);
             }
@@ -348,8 +347,8 @@ internal static class FoxArmorGeometry
                     float angle = u * 2f * Mathf.PI;
                     // The ring radius tapers from 0.02 down to a floor of 8%, so the tip stays a
                     // ring instead of a point.
-                    float cuffTrim = 0.02f * Mathf.Max(0.08f, 1f - t);
-                    return new Vector3(side * (0.058f + 0.034f * t) + Mathf.Sin(angle) * cuffTrim, 0.535f + height * t + Mathf.Cos(angle) * cuffTrim * 0.58f,
+                    float radius = 0.02f * Mathf.Max(0.08f, 1f - t);
+                    return new Vector3(side * (0.058f + 0.034f * t) + Mathf.Sin(angle) * radius, 0.535f + height * t + Mathf.Cos(angle) * radius * 0.58f,
                                        0.479f - 0.092f * t);
                 }, _ => Rigid(head), Trim, true);
             }
@@ -435,7 +434,7 @@ internal static class FoxArmorGeometry
                     // The sole rises 0.027 over t and narrows by 24% at the top.
                     return center + new Vector3(width * Mathf.Sin(angle), 0.027f * t, length * Mathf.Cos(angle)) * (1f - 0.24f * t);
                 }
-                builder.Surface(5, 14, (t, u) => Sole(t, u), _ => Rigid(paw), Body, true);
+                builder.Surface(5, 14, Sole, _ => Rigid(paw), Body, true);
                 builder.Surface(3, 14, (t, u) => Sole(0.09f + 0.1f * t, u) + new Vector3(0.002f * Mathf.Sin(u * 2f * Mathf.PI), 0f, 0.002f * Mathf.Cos(u * 2f * Mathf.PI)), _ => Rigid(paw), Trim, true);
                 if (skate)
                     foreach (var face in new[] { -1f, 1f })
@@ -457,9 +456,9 @@ internal static class FoxArmorGeometry
     private static bool TailoredChest(MeshBuilder builder, FoxRig rig, FoxArmor.Finish finish, string item)
     {
         var detail = finish.Detail;
-        bool historical = item.StartsWith("Dress", StringComparison.Ordinal) || item == "Harvester2";
+        bool dress = item.StartsWith("Dress", StringComparison.Ordinal) || item == "Harvester2";
         bool plate = detail is FoxArmor.Detail.Quilted or FoxArmor.Detail.Ribbed or FoxArmor.Detail.Bone or FoxArmor.Detail.Carapace or FoxArmor.Detail.Flame or FoxArmor.Detail.Protector;
-        bool noble = historical || detail is FoxArmor.Detail.Hunter or FoxArmor.Detail.Woven or FoxArmor.Detail.Embla;
+        bool noble = dress || detail is FoxArmor.Detail.Hunter or FoxArmor.Detail.Woven or FoxArmor.Detail.Embla;
         // Details not listed here fall back to the plain vest in Chest.
         if (!plate && !noble && finish.Shape != FoxArmor.Shape.Root &&
             detail != FoxArmor.Detail.Stitched && detail != FoxArmor.Detail.Laced && detail != FoxArmor.Detail.FurRuff &&
@@ -472,11 +471,11 @@ internal static class FoxArmorGeometry
         // Plate and Root jackets lay their decoration over a lining-coloured base.
         jacket.Base(plate || finish.Shape == FoxArmor.Shape.Root ? Lining : Body);
         // Order matters: plate details win over the Root shape, and Root wins over noble. noble is
-        // still passed to Jacket, so a noble or historical item with a plate detail keeps the robe
+        // still passed to Jacket, so a noble or dress item with a plate detail keeps the robe
         // flare under its plates.
         if (plate) { MetalJacket(jacket, builder, rig, finish); return true; }
         if (finish.Shape == FoxArmor.Shape.Root) { RootJacket(jacket); return true; }
-        if (noble) { WovenJacket(jacket, detail, historical); return true; }
+        if (noble) { WovenJacket(jacket, detail, dress); return true; }
 
         switch (detail)
         {
@@ -614,7 +613,7 @@ internal static class FoxArmorGeometry
                 float drop = broad ? 43f : 31f;
                 Vector3 Pauldron(float t, float u) => fit.At(0.6f + 0.38f * t - 0.045f * u, side * (start + drop * u),
                                                              0.013f + (0.029f - row * 0.007f) * Mathf.Sin(t * Mathf.PI) + 0.022f * (1f - u));
-                builder.Surface(6, 7, (t, u) => Pauldron(t, u), _ => Rigid(shoulder), row == 0 ? Body : Accent, side < 0f);
+                builder.Surface(6, 7, Pauldron, _ => Rigid(shoulder), row == 0 ? Body : Accent, side < 0f);
                 builder.Surface(6, 2, (t, u) => Pauldron(t, 0.81f + 0.12f * u) + Vector3.right * (side * 0.004f),
                                 _ => Rigid(shoulder), Trim, side < 0f);
             }
@@ -674,10 +673,10 @@ internal static class FoxArmorGeometry
             if (detail == FoxArmor.Detail.Embla)
                 for (int lace = 0; lace < 5; lace++)
                 {
-                    float a = 0.14f + lace * 0.086f;
+                    float start = 0.14f + lace * 0.086f;
                     // Each lace zigzags from 62° to 75° and then back over the next 0.032.
-                    fit.Seam(a, a + 0.04f, side * 62f, side * 75f, .022f, .0045f, Trim);
-                    fit.Seam(a + 0.04f, a + 0.072f, side * 75f, side * 62f, .022f, .0045f, Trim);
+                    fit.Seam(start, start + 0.04f, side * 62f, side * 75f, .022f, .0045f, Trim);
+                    fit.Seam(start + 0.04f, start + 0.072f, side * 75f, side * 62f, .022f, .0045f, Trim);
                 }
         }
     }
@@ -759,14 +758,12 @@ internal static class FoxArmorGeometry
 
         if (detail is FoxArmor.Detail.Laced or FoxArmor.Detail.Fenris or FoxArmor.Detail.Hunter or FoxArmor.Detail.Woven or FoxArmor.Detail.Embla)
         {
-            int remaining = detail == FoxArmor.Detail.Hunter ? 3 : detail == FoxArmor.Detail.Fenris ? 4 : 1;
+            int material = detail == FoxArmor.Detail.Hunter ? Accent : detail == FoxArmor.Detail.Fenris ? Lining : Trim;
             foreach (float side in new[] { -1f, 1f })
             {
                 builder.Surface(8, 6, (t, u) => new Vector3(side * Mathf.Lerp(0.044f, 0.093f, u), Mathf.Lerp(0.56f, 0.475f, t) - 0.045f * u * Mathf.Sin(t * Mathf.PI), Mathf.Lerp(0.481f, 0.361f, t) - 0.021f * u),
                                 weight, detail == FoxArmor.Detail.Fenris ? Lining : Body, side > 0f);
-                // remaining is passed as the material index: 3 (Accent) for Hunter, 4 (Lining) for
-                // Fenris, 1 (Trim) otherwise.
-                builder.Tube(9, t => brow(t, side * (65f + 9f * Mathf.Sin(t * Mathf.PI)), 0.014f), _ => 0.0045f, weight, remaining);
+                builder.Tube(9, t => brow(t, side * (65f + 9f * Mathf.Sin(t * Mathf.PI)), 0.014f), _ => 0.0045f, weight, material);
             }
             if (detail == FoxArmor.Detail.Fenris) builder.Surface(8, 12, (t, u) => brow(t, Mathf.Lerp(-66f, 66f, u), 0.024f + 0.021f * (1f - t)), weight, Lining);
             return;
