@@ -31,7 +31,7 @@ namespace ValheimFox
         internal Transform MouthGrip => rig.MouthGrip;
         internal Transform AttackOrigin { get; }
         internal FoxFootsteps Footsteps { get; }
-        internal (int ClipId, int DistinctClipCount, float Phase, bool Finished) Playback => rig.Playback;
+        internal (int clip, int generation, float phase, bool loops) Playback => rig.Playback;
 
         internal FoxAvatar(Player player, Shader shader = null, float albedoMultiplier = 0.55f)
         {
@@ -128,11 +128,11 @@ namespace ValheimFox
                 else
                 {
                     bool bite = animation == "bite";
-                    (float cycles, float cyclePhase) = rig.Play(animation, speedScale, delta, bite && restartBite);
+                    (float from, float to) = rig.Play(animation, speedScale, delta, bite && restartBite);
                     if (bite) restartBite = false;
                     // Footsteps are skipped below 0.15 horizontal speed so standing still makes no
                     // sound.
-                    if (speed > 0.15f) Footsteps?.Update(animation, cycles, cyclePhase);
+                    if (speed > 0.15f) Footsteps?.Update(animation, from, to);
                 }
             }
             UpdateEquipment(animation, phase, delta);

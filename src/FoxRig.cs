@@ -209,13 +209,13 @@ internal sealed class FoxRig : IDisposable
             return material;
         }
         Material coat = MaterialFor("Coat", LoadTexture("coat.png"), Color.white);
-        Material render = MaterialFor("Mouth and eyes", LoadTexture("base.jpg"), Color.white);
+        Material mouthAndEyes = MaterialFor("Mouth and eyes", LoadTexture("base.jpg"), Color.white);
         Material lips = MaterialFor("Outer lips", LoadTexture("lips.png"), Color.white);
         Material teeth = MaterialFor("Teeth", Texture2D.whiteTexture, new Color(0.94f, 0.91f, 0.83f));
         Material eyelidCreases = MaterialFor("Eyelid creases", Texture2D.whiteTexture, new Color(0.07f, 0.035f, 0.018f));
         // Slot order must match the nine submesh indices built from the region bytes. Coat is
         // reused at 0, 4, 6 and 8, and the mouth-and-eyes material at 1 and 5.
-        return new[] { coat, render, teeth, eyelidCreases, coat, render, coat, lips, coat };
+        return new[] { coat, mouthAndEyes, teeth, eyelidCreases, coat, mouthAndEyes, coat, lips, coat };
     }
 
     private Texture2D LoadTexture(string name)
@@ -233,7 +233,7 @@ internal sealed class FoxRig : IDisposable
         return texture;
     }
 
-    internal (float clip, float position) Play(string name, float timeScale, float delta, bool restart = false)
+    internal (float from, float to) Play(string name, float timeScale, float delta, bool restart = false)
     {
         bool changed = Select(name, restart);
         Clip clip = selected!;
