@@ -210,19 +210,19 @@ internal sealed class FoxCreator : MonoBehaviour
     {
         var name = menu.m_csNewCharacterName;
 
-        var maleNavigation = viking.navigation;
-        maleNavigation.selectOnUp = null;
-        maleNavigation.selectOnLeft = null;
-        maleNavigation.selectOnRight = fox;
-        maleNavigation.selectOnDown = showFox ? name : originalMale;
-        viking.navigation = maleNavigation;
+        var vikingNavigation = viking.navigation;
+        vikingNavigation.selectOnUp = null;
+        vikingNavigation.selectOnLeft = null;
+        vikingNavigation.selectOnRight = fox;
+        vikingNavigation.selectOnDown = showFox ? name : originalMale;
+        viking.navigation = vikingNavigation;
 
-        var femaleNavigation = fox.navigation;
-        femaleNavigation.selectOnUp = null;
-        femaleNavigation.selectOnRight = null;
-        femaleNavigation.selectOnLeft = viking;
-        femaleNavigation.selectOnDown = showFox ? name : originalFemale;
-        fox.navigation = femaleNavigation;
+        var foxNavigation = fox.navigation;
+        foxNavigation.selectOnUp = null;
+        foxNavigation.selectOnRight = null;
+        foxNavigation.selectOnLeft = viking;
+        foxNavigation.selectOnDown = showFox ? name : originalFemale;
+        fox.navigation = foxNavigation;
 
         SetUpNavigation(originalMale, viking);
         SetUpNavigation(originalFemale, fox);
