@@ -34,7 +34,7 @@ internal static class FoxArmorGeometry
         // Every Cape-slot mesh is marked flowing. A chest is marked only when it has ShortCape
         // detail and no separate cape is worn.
         var flowing = slot == FoxArmor.Slot.Cape
-                        || (slot == FoxArmor.Slot.Chest && !separateCape && finish.Detail == FoxArmor.Detail.ShortCape);
+                      || (slot == FoxArmor.Slot.Chest && !separateCape && finish.Detail == FoxArmor.Detail.ShortCape);
         // Only chests get the extra tunic cape here, because the Cape slot already built its cape
         // in the switch.
         if (flowing && slot == FoxArmor.Slot.Chest) FoxCape.Build(builder, rig, FoxCape.Profile.Tunic, "Tunic");
